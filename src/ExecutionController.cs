@@ -45,6 +45,7 @@ namespace AutoMate.Execute
             m_OperationManager = new OperationManager(UIInterfaceType.Console);
             m_OperationManager.ConnectionFailed += new OperationManagerBase.ConnectionFailedDelegate(OperationManager_ConnectionFailed);
             m_OperationManager.ConnectionBroken += new OperationManagerBase.ConnectionBrokenDelegate(OperationManager_ConnectionBroken);
+            m_OperationManager.UserNotAuthenticated += new OperationManagerBase.UserNotAuthenticatedDelegate(OperationManager_UserNotAuthenticated);
 
             m_OperationManager.SystemReady += new OperationManager.SystemReadyDelegate(OperationManager_SystemReady);
 

@@ -22,9 +22,11 @@ namespace AutoMate.SMC.Managers
     {
         public delegate void ConnectionFailedDelegate(string ConnectionID);
         public delegate void ConnectionBrokenDelegate(string ConnectionID);
+        public delegate void UserNotAuthenticatedDelegate(string ConnectionID);
 
         public event ConnectionFailedDelegate ConnectionFailed;
         public event ConnectionBrokenDelegate ConnectionBroken;
+        public event UserNotAuthenticatedDelegate UserNotAuthenticated;
 
         private TcpClient m_Client;
         private StreamReader m_Reader;
@@ -77,6 +79,13 @@ namespace AutoMate.SMC.Managers
             Broken();
 
             return null;
+        }
+
+        protected void RaiseUserNotAuthenticated()
+        {
+            UserNotAuthenticated?.Invoke(CurrentConnection);
+
+            return;
         }
 
         // Closes a connection that the server dropped, and raises ConnectionBroken unless it was closed already.
@@ -155,6 +164,8 @@ namespace AutoMate.SMC.Managers
 
             if (LastAuthenticationResult == AuthenticationResult.Authenticated)
                 AuthState = AuthenticationState.Authenticated;
+            else
+                RaiseUserNotAuthenticated();
 
             SystemReady?.Invoke(CurrentConnection);
 
