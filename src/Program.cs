@@ -83,7 +83,10 @@ namespace AutoMate.Execute
 
             for (int i = 0; i < args.Length; i++)
             {
-                string[] values = args[i].Split('=');
+                string[] values = args[i].Split(new char[] { '=' }, 2);
+
+                if (values.Length < 2)
+                    values = new string[] { values[0], string.Empty };
 
                 switch (values[0].ToLower())
                 {

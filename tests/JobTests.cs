@@ -259,6 +259,7 @@ namespace AutoMate.Execute.Tests
         [Theory]
         [InlineData("workflow 'Nightly' in \\Workflow,", "workflowid=w1")]
         [InlineData("workflow 'Nightly' in \\Workflow\\Old,", "workflowname=nightly", "path=\\Workflow\\Old")]
+        [InlineData("workflow 'Nightly' in \\Workflow,", "workflowid=w1", "path")]
         public void RunWorkflow_StartsIt(string started, params string[] args)
         {
             AssertStarted(started, args);
@@ -299,6 +300,7 @@ namespace AutoMate.Execute.Tests
         [InlineData("InformationAuthenticationFailed", "pwd=wrong", "workflowid=w1")]
         [InlineData("ErrorMessageNonResolvedAgentStringFormat", "pwd=secret", "taskid=t3", "agentid=zz")]
         [InlineData("The task 't9' was not found.", "pwd=secret", "taskid=t9", "agentid=a1")]
+        [InlineData("The task 'a=b' was not found.", "pwd=secret", "taskname=a=b", "agentid=a1")]
         [InlineData("No task instance 'x' is executing.", "pwd=secret", "action=stop", "taskinstanceid=x")]
         public void Trouble_IsReported(string message, params string[] args)
         {
