@@ -77,10 +77,6 @@ namespace AutoMate.Execute
             string path = string.Empty;
             ExecuteAction ExecuteAction = ExecuteAction.NotSet;
 
-            List<string[]> unrecognizedParameters = new List<string[]>();
-
-            string[][] parameters = new string[args.Length][];
-
             for (int i = 0; i < args.Length; i++)
             {
                 string[] values = args[i].Split(new char[] { '=' }, 2);
