@@ -75,7 +75,7 @@ namespace AutoMate.Execute
             string agentReferenceStr = string.Empty;
             AgentReferenceType agentReferenceType = AgentReferenceType.Undefined;
             string path = string.Empty;
-            ExecuteAction ExecuteAction = ExecuteAction.NotSet;
+            ExecuteAction executeAction = ExecuteAction.NotSet;
 
             for (int i = 0; i < args.Length; i++)
             {
@@ -273,16 +273,16 @@ namespace AutoMate.Execute
 
                         break;
                     case "action":
-                        if (ExecuteAction == ExecuteAction.NotSet)
+                        if (executeAction == ExecuteAction.NotSet)
                         {
                             if (values[1].ToLower() == "stop")
-                                ExecuteAction = ExecuteAction.Stop;
+                                executeAction = ExecuteAction.Stop;
                             else if (values[1].ToLower() == "run")
-                                ExecuteAction = ExecuteAction.Run;
+                                executeAction = ExecuteAction.Run;
                             else if (values[1].ToLower() == "create")
-                                ExecuteAction = ExecuteAction.CopyAsNew;
+                                executeAction = ExecuteAction.CopyAsNew;
                             else if (values[1].ToLower() == "delete")
-                                ExecuteAction = ExecuteAction.Delete;
+                                executeAction = ExecuteAction.Delete;
                             else
                             {
                                 ErrorDisplay(Resources.Apps.Execute.R.ErrorMessageInvalidAction, true);
@@ -311,7 +311,7 @@ namespace AutoMate.Execute
                 ErrorDisplay(Resources.Apps.Execute.R.ErrorMessageNoPassword, true);
             else
             {
-                switch (ExecuteAction)
+                switch (executeAction)
                 {
                     case ExecuteAction.NotSet:
                     case ExecuteAction.Run:
