@@ -444,7 +444,7 @@ namespace AutoMate.Execute
                                 Console.WriteLine("  " + Resources.Apps.Execute.R.ErrorMessageIncorrectEntry);
                             else
                             {
-                                m_Path = paths[i - 1].ToString();
+                                m_Path = paths[i - 1];
                                 validSelection = true;
 
                                 RunJob();
