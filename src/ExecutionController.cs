@@ -80,40 +80,40 @@ namespace AutoMate.Execute
                 switch (m_AgentReferenceType)
                 {
                     case AgentReferenceType.AgentID:
-                        foreach (AgentConstruct f in m_OperationManager.Agents)
-                            if (f.ID == m_AgentReference)
+                        foreach (AgentConstruct agent in m_OperationManager.Agents)
+                            if (agent.ID == m_AgentReference)
                             {
-                                m_agentID = f.ID;
+                                m_agentID = agent.ID;
 
                                 break;
                             }
 
                         break;
                     case AgentReferenceType.AgentName:
-                        foreach (AgentConstruct f in m_OperationManager.Agents)
-                            if (f.Name.ToLower() == m_AgentReference)
+                        foreach (AgentConstruct agent in m_OperationManager.Agents)
+                            if (agent.Name.ToLower() == m_AgentReference)
                             {
-                                m_agentID = f.ID;
+                                m_agentID = agent.ID;
 
                                 break;
                             }
 
                         break;
                     case AgentReferenceType.AgentGroupID:
-                        foreach (AgentGroupConstruct f in m_OperationManager.AgentGroups)
-                            if (f.ID == m_AgentReference)
+                        foreach (AgentGroupConstruct agentGroup in m_OperationManager.AgentGroups)
+                            if (agentGroup.ID == m_AgentReference)
                             {
-                                m_agentGroupID = f.ID;
+                                m_agentGroupID = agentGroup.ID;
 
                                 break;
                             }
 
                         break;
                     case AgentReferenceType.AgentGroupName:
-                        foreach (AgentGroupConstruct f in m_OperationManager.AgentGroups)
-                            if (f.Name.ToLower() == m_AgentReference)
+                        foreach (AgentGroupConstruct agentGroup in m_OperationManager.AgentGroups)
+                            if (agentGroup.Name.ToLower() == m_AgentReference)
                             {
-                                m_agentGroupID = f.ID;
+                                m_agentGroupID = agentGroup.ID;
 
                                 break;
                             }
@@ -219,10 +219,10 @@ namespace AutoMate.Execute
 
                     runningWorkflowItemInstanceInfoList = m_OperationManager.QueryCurrentlyExecutingInstances(ServerInfoTypes.Task);
 
-                    foreach (RunningWorkflowItemInstanceInfo i in runningWorkflowItemInstanceInfoList)
+                    foreach (RunningWorkflowItemInstanceInfo instanceInfo in runningWorkflowItemInstanceInfoList)
                     {
-                        if (i.ConstructType == ConstructType.Task && i.WorkflowItemID == m_JobReference)
-                            m_OperationManager.StopObjectExecution(i);
+                        if (instanceInfo.ConstructType == ConstructType.Task && instanceInfo.WorkflowItemID == m_JobReference)
+                            m_OperationManager.StopObjectExecution(instanceInfo);
                     }
 
                     break;
@@ -230,10 +230,10 @@ namespace AutoMate.Execute
 
                     runningWorkflowItemInstanceInfoList = m_OperationManager.QueryCurrentlyExecutingInstances(ServerInfoTypes.WorkFlow);
 
-                    foreach (RunningWorkflowItemInstanceInfo i in runningWorkflowItemInstanceInfoList)
+                    foreach (RunningWorkflowItemInstanceInfo instanceInfo in runningWorkflowItemInstanceInfoList)
                     {
-                        if (i.ConstructType == ConstructType.WorkFlow && i.WorkflowID == m_JobReference)
-                            m_OperationManager.StopObjectExecution(i);
+                        if (instanceInfo.ConstructType == ConstructType.WorkFlow && instanceInfo.WorkflowID == m_JobReference)
+                            m_OperationManager.StopObjectExecution(instanceInfo);
                     }
 
                     break;
